@@ -1,0 +1,37 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace PELVERIA
+{
+
+    internal sealed class Debugging
+    {
+        internal const short FORMAT_MESSAGE_FROM_SYSTEM = 0x1000;
+        [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
+        internal static extern int FormatMessage(int dwFlags,
+            ref long lpSource, int dwMessageId, int dwLanguageZId,
+            string lpBuffer, int nSize, int Arguments);
+
+        internal string ResultOfAPICall(string functionName)
+        {   //Gets the text for the returned error code.
+
+            int bytes = 0;
+            int errorCode = 0;
+            string message = "";
+
+            message = new string(Convert.ToChar(0), 129);
+            errorCode = Marshal.GetLastWin32Error();
+            long unused = 0;
+
+            bytes = FormatMessage(FORMAT_MESSAGE_FROM_SYSTEM, ref unused, errorCode, 0, message, 128, 0);
+
+            if (bytes > 2)
+            {
+                //Remove the end of line characters.
+                message = message.Remove(bytes - 2, 2);
+            }
+            message = "\r\n" + functionName + "\r\nResult = " + message + "\r\n";
+            return message;
+        }
+    }
+}
