@@ -868,7 +868,7 @@ namespace PELVERIA
             Object writePacket = OutputReportBuffer;
             try
             {
-                return true;
+                return hidUSB.WriteByte(wByte);
             }
             catch (Exception ex)
             {
