@@ -430,7 +430,7 @@ namespace PELVERIA
                 get
                 {
                     int val = 0;
-                    for (int i = 0; i < 8; i++)
+                    for (int i = 1; i <= 8; i++)
                     {
                         if (pins[i] == 1)
                         {
@@ -441,7 +441,7 @@ namespace PELVERIA
                 }
                 set
                 {
-                    for (int i = 0; i < 8; i++)
+                    for (int i = 1; i <= 8; i++)
                     {
                         int v = (int)Math.Pow(2, i - 1);
                         pins[i] = (byte)((value & v) != 0 ? 1 : 0);
