@@ -557,7 +557,6 @@ namespace PELVERIA
                     byte[] dInData = new byte[] { 100, 71 };
                     System.Threading.Thread.Sleep(10);
                     serialPort.Write(dInData, 0, 2);
-                    lastOutput = 71;
                     System.Threading.Thread.Sleep(10);
                 }
                 return ReadSerialDio(out bRead, msgShow);
