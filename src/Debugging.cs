@@ -7,7 +7,7 @@ namespace PELVERIA
     internal sealed class Debugging
     {
         internal const short FORMAT_MESSAGE_FROM_SYSTEM = 0x1000;
-        [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         internal static extern int FormatMessage(int dwFlags,
             ref long lpSource, int dwMessageId, int dwLanguageZId,
             string lpBuffer, int nSize, int Arguments);
