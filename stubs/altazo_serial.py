@@ -54,8 +54,9 @@ try:
                 set_outputs(command[1])
             elif command[:4] == bytes([254, 253, 252, 0]):
                 set_outputs(command[4])
-        if inputs() != sent:
-            sent = inputs()
+        now = inputs()
+        if now != sent:
+            sent = now
             os.write(master, bytes([255 - sent]))
 finally:
     os.remove(port)
