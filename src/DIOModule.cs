@@ -147,7 +147,7 @@ namespace PELVERIA
                         if (str.IndexOf(';') == 0) continue; //; ise komment satırı
                         string[] strArr = str.Split('=');
                         strVal = strArr[1];
-                        strParam = strArr[0].ToLower();
+                        strParam = strArr[0].ToLowerInvariant();
                         switch (strParam)
                         {
                             case "ip":

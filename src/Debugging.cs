@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace PELVERIA
 {
@@ -10,7 +11,7 @@ namespace PELVERIA
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         internal static extern int FormatMessage(int dwFlags,
             ref long lpSource, int dwMessageId, int dwLanguageZId,
-            string lpBuffer, int nSize, int Arguments);
+            StringBuilder lpBuffer, int nSize, int Arguments);
 
         internal string ResultOfAPICall(string functionName)
         {   //Gets the text for the returned error code.
@@ -19,11 +20,12 @@ namespace PELVERIA
             int errorCode = 0;
             string message = "";
 
-            message = new string(Convert.ToChar(0), 129);
+            StringBuilder buffer = new StringBuilder(129);
             errorCode = Marshal.GetLastWin32Error();
             long unused = 0;
 
-            bytes = FormatMessage(FORMAT_MESSAGE_FROM_SYSTEM, ref unused, errorCode, 0, message, 128, 0);
+            bytes = FormatMessage(FORMAT_MESSAGE_FROM_SYSTEM, ref unused, errorCode, 0, buffer, 128, 0);
+            message = buffer.ToString();
 
             if (bytes > 2)
             {

@@ -72,10 +72,10 @@ namespace PELVERIA
             }
         }
 
-        // API sonuçları satır sonları ve boş karakterler içerir: listede tek satır gösterilir
+        // API sonuçları satır sonları içerir: listede tek satır gösterilir
         static string OneLine(string debugLine)
         {
-            return debugLine.Replace("\r\n", " ").Replace("\0", "");
+            return debugLine.Replace("\r\n", " ");
         }
 
         void OutputChanged(object sender, EventArgs e)

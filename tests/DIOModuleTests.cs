@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -17,6 +18,7 @@ namespace PELVERIA
         readonly string folder = Path.Combine(Path.GetTempPath(), "pelveria-" + Guid.NewGuid().ToString("N"));
         readonly string device;
         readonly string serialState;
+        readonly CultureInfo culture = CultureInfo.CurrentCulture;
         Process serial;
         DIOModule dio;
 
@@ -37,6 +39,7 @@ namespace PELVERIA
                 serial.WaitForExit();
             }
             Hid.DebugCount = 512;
+            CultureInfo.CurrentCulture = culture;
             Directory.Delete(folder, true);
         }
 
@@ -101,6 +104,10 @@ namespace PELVERIA
             DIOModule read = new DIOModule();
             read.ReadValues();
             Assert.Equal(Settings(written), Settings(read));
+            CultureInfo.CurrentCulture = new CultureInfo("tr-TR");
+            File.AppendAllText(Path.Combine(Application.StartupPath, "DIOIP.dat"), "IOTIPI=1\n");
+            read.ReadValues();
+            Assert.Equal(1, read.IOTipi);
 
             written.Active = false;
             written.WriteValues();
@@ -226,7 +233,8 @@ namespace PELVERIA
             dio.OnDeviceChange(DeviceChange(DeviceManagement.DBT_DEVICEREMOVECOMPLETE, Path.Combine(folder, "hid", "vid_046d_pid_c077")));
             Assert.True(dio.connected);
             File.Delete(device);
-            dio.OnDeviceChange(DeviceChange(DeviceManagement.DBT_DEVICEREMOVECOMPLETE, device.ToUpper()));
+            CultureInfo.CurrentCulture = new CultureInfo("tr-TR");
+            dio.OnDeviceChange(DeviceChange(DeviceManagement.DBT_DEVICEREMOVECOMPLETE, device.ToUpperInvariant()));
             Assert.False(dio.connected);
             SetDevice(0);
             dio.OnDeviceChange(DeviceChange(DeviceManagement.DBT_DEVICEARRIVAL, device));
@@ -254,7 +262,7 @@ namespace PELVERIA
             File.Delete(device);
             byte b;
             Assert.False(dio.ReadDio(out b, false));
-            Assert.Contains("HidD_GetInputReport\r\nResult = The device is not connected.", dio.GetDebugList()[dio.GetDebugList().Count - 1]);
+            Assert.EndsWith("HidD_GetInputReport\r\nResult = The device is not connected.\r\n", dio.GetDebugList()[dio.GetDebugList().Count - 1], StringComparison.Ordinal);
 
             dio.Debug = false;
             int count = dio.GetDebugList().Count;
