@@ -114,7 +114,7 @@ namespace PELVERIA
                         connected = hidUSB.FindTheHid();
                     }
                 }
-                else if (m.WParam.ToInt32() == DeviceManagement.DBT_DEVICEREMOVECOMPLETE) //bu modüle bağlodaki device düşürüldü OLAN
+                else if (m.WParam.ToInt32() == DeviceManagement.DBT_DEVICEREMOVECOMPLETE) //bu modüle bağlı olan device düşürüldü
                 {
                     Hid.DebugInsert("Bilgisayardan bir USB Device Çıkartıldı.");
                     if (MyDeviceManagement.DeviceNameMatch(m, hidUSB.myDevicePathName))

@@ -10,7 +10,7 @@ namespace PELVERIA
         internal const short FORMAT_MESSAGE_FROM_SYSTEM = 0x1000;
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         internal static extern int FormatMessage(int dwFlags,
-            ref long lpSource, int dwMessageId, int dwLanguageZId,
+            ref long lpSource, int dwMessageId, int dwLanguageId,
             StringBuilder lpBuffer, int nSize, int Arguments);
 
         internal string ResultOfAPICall(string functionName)
