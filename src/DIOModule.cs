@@ -541,7 +541,7 @@ namespace PELVERIA
             {
                 readOld = readNew;
                 readNew = bRead;
-                if (DebugInputs) if (!(readOld == readNew)) Hid.DebugInsert("Okunan Değer : " + readNew.ToString() + ", Eski Değer : " + readOld.ToString());
+                if (DebugInputs) if (readOld != readNew) Hid.DebugInsert("Okunan Değer : " + readNew.ToString() + ", Eski Değer : " + readOld.ToString());
             }
             return res;
         }
@@ -577,7 +577,7 @@ namespace PELVERIA
                         bRead = (byte)(255 - b);
                         readOld = readNew;
                         readNew = bRead;
-                        if (DebugInputs) if (!(readOld == readNew)) Hid.DebugInsert("Okunan Değer : " + readNew.ToString() + ", Eski Değer : " + readOld.ToString());
+                        if (DebugInputs) if (readOld != readNew) Hid.DebugInsert("Okunan Değer : " + readNew.ToString() + ", Eski Değer : " + readOld.ToString());
                         return true;
                     }
                     else
@@ -862,9 +862,6 @@ namespace PELVERIA
 
         public bool WriteUSBDio(byte wByte, bool msgShow)
         {
-            byte[] OutputReportBuffer = new byte[1];
-            OutputReportBuffer[0] = wByte;
-            Object writePacket = OutputReportBuffer;
             try
             {
                 return hidUSB.WriteByte(wByte);
